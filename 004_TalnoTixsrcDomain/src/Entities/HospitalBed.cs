@@ -1,0 +1,8 @@
+namespace TalnoTix.src.Domain.Entities;
+
+public sealed record HospitalBed(
+    Guid Id,
+    string Ward,
+    string RoomNumber,
+    string BedNumber,
+    bool IsActive = true);
