@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using TalnoTix.Application.Abstractions;
-using TalnoTix.Domain.Entities;
 using System;
 using System.Globalization;
 using System.Threading.Tasks;

@@ -156,6 +156,8 @@ public partial class MainWindow
             date.Text = appointment.ScheduledAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
             reason.Text = appointment.Reason;
             status.SelectedItem = appointment.Status;
+            doctor.Text = appointment.DoctorName; chiefComplaint.Text = appointment.ChiefComplaint;
+            triage.Text = appointment.TriageNotes; vitals.Text = appointment.Vitals;
 
             // The patient is matched by Id against the rows currently in the combo box; if it is
             // absent there, FirstOrDefault leaves no selection.
@@ -239,6 +241,7 @@ public partial class MainWindow
             selectedId = null;
             patients.SelectedItem = null;
             date.Text = reason.Text = UiText.T("");
+            doctor.Text = chiefComplaint.Text = triage.Text = vitals.Text = "";
             status.SelectedIndex = 0;
             list.SelectedItem = null;
         }

@@ -8,13 +8,11 @@ using TalnoTix.src.Infrastructure.Persistence;
 using TalnoTix.src.Infrastructure.Repositories;
 using TalnoTix.src.Application.Services;
 using TalnoTix.src.Domain.Entities;
-using TalnoTix.src.Domain.Enums;
 using TalnoTix.src.Infrastructure.Security;
 using TalnoTix.src.Desktop.ViewModels;
 using Microsoft.Data.Sqlite;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using UserService = TalnoTix.src.Application.Services.UserService;
 
 namespace TalnoTix;
 

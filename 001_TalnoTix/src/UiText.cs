@@ -257,6 +257,10 @@ internal static class UiText
         ["Rembourser un paiement"] = "Refund a payment",
         ["Factures et montants nets encaissés"] = "Invoices and net amounts collected",
         ["Rendez-vous enregistrés"] = "Saved appointments",
+        ["Médecin"] = "Doctor",
+        ["Plainte principale"] = "Chief complaint",
+        ["Notes de triage"] = "Triage notes",
+        ["Constantes vitales"] = "Vital signs",
         ["Créer une sauvegarde"] = "Create backup",
         ["Sauvegarde créée : "] = "Backup created: "
     };

@@ -5,7 +5,7 @@ using TalnoTix.src.Desktop.ViewModels;
 
 namespace TalnoTix.src.Desktop;
 
-public partial class App : Application
+public partial class App : Avalonia.Application
 {
     public override void Initialize()
     {

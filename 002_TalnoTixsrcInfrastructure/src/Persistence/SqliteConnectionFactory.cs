@@ -161,6 +161,10 @@ public sealed class SqliteConnectionFactory
             "INTEGER NULL REFERENCES patients(id)");
         await EnsureColumnAsync(connection, "consultations", "practitioner_id",
             "TEXT NULL");
+        await EnsureColumnAsync(connection, "appointments", "doctor_name", "TEXT NOT NULL DEFAULT ''");
+        await EnsureColumnAsync(connection, "appointments", "chief_complaint", "TEXT NOT NULL DEFAULT ''");
+        await EnsureColumnAsync(connection, "appointments", "triage_notes", "TEXT NOT NULL DEFAULT ''");
+        await EnsureColumnAsync(connection, "appointments", "vitals", "TEXT NOT NULL DEFAULT ''");
         // ALTER TABLE ADD COLUMN cannot carry a UNIQUE constraint, so the column is added plain.
         // Uniqueness comes from the indexes created below.
         await EnsureColumnAsync(connection, "domain_patients", "legacy_patient_id",

@@ -15,4 +15,8 @@ public sealed class Appointment
     /// Must be one of the French statuses the validator allows.
     /// </summary>
     public string Status { get; set; } = "Planifié";
+    public string DoctorName { get; set; } = string.Empty;
+    public string ChiefComplaint { get; set; } = string.Empty;
+    public string TriageNotes { get; set; } = string.Empty;
+    public string Vitals { get; set; } = string.Empty;
 }
