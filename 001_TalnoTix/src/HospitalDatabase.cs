@@ -10,7 +10,7 @@ internal sealed class HospitalDatabase
 
     internal HospitalDatabase(string? databasePath = null)
     {
-        _path = databasePath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalnoTix", "talnotix.db");
+        _path = databasePath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TalnoTix", "talnotix.db");
     }
 
     public async Task InitializeAsync()
@@ -603,7 +603,7 @@ WHERE r.id=$id;
         // The reader is closed before the file is written, so the database is not held open during
         // disk I/O.
         await reader.DisposeAsync();
-        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TalnoTix-Receipts");
+        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "TalnoTix-Receipts");
         Directory.CreateDirectory(directory);
         // The UTC timestamp is precise to the second. Two receipts for the same id in the same
         // second get the same name, and the second write replaces the first.
@@ -672,7 +672,7 @@ WHERE r.id=$id;
             "h1{margin:0;color:#171717}h2{margin-top:8px;font-weight:normal;color:#555}table{width:100%;border-collapse:collapse;margin-top:28px}th,td{text-align:left;padding:12px;border-bottom:1px solid #ddd;vertical-align:top}th{width:34%;background:#f8f8f8}" +
             ".print{margin-top:24px;padding:12px 18px;background:#FFD43B;border:0;cursor:pointer}@media print{body{background:white;padding:0}.receipt{border:0;border-top:8px solid #A8E66B;max-width:none}.print{display:none}}</style></head><body>" +
             "<main class=\"receipt\"><h1>TalnoTix</h1><h2>" + System.Net.WebUtility.HtmlEncode(title) + "</h2><table>" + rows + "</table><p>Document généré localement. Conservez-le de manière sécurisée.</p><button class=\"print\" onclick=\"window.print()\">Imprimer / Enregistrer en PDF</button></main></body></html>";
-        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TalnoTix-Receipts");
+        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "TalnoTix-Receipts");
         Directory.CreateDirectory(directory);
         string path = Path.Combine(directory, $"{prefix}-{id}-{DateTime.UtcNow:yyyyMMddHHmmss}.html");
         await File.WriteAllTextAsync(path, html, new System.Text.UTF8Encoding(false));
@@ -703,7 +703,7 @@ FROM payments p JOIN invoices i ON i.id=p.invoice_id WHERE p.id=$id;
             "Date : " + reader.GetString(7), "",
             "Document généré localement. Conservez-le de manière sécurisée.");
         await reader.DisposeAsync();
-        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TalnoTix-Receipts");
+        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "TalnoTix-Receipts");
         Directory.CreateDirectory(directory);
         string path = Path.Combine(directory, $"receipt-{paymentId}-{DateTime.UtcNow:yyyyMMddHHmmss}.txt");
         await File.WriteAllTextAsync(path, receipt, new System.Text.UTF8Encoding(false));
@@ -771,7 +771,7 @@ public async Task<string> CreateBackupAsync()
         await command.ExecuteNonQueryAsync();
     }
     
-    var backupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TalnoTix-Backups");
+    var backupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "TalnoTix-Backups");
     Directory.CreateDirectory(backupDir);
     // The name uses local time to the second. With overwrite false, two backups in the same second
     // make the second copy throw.

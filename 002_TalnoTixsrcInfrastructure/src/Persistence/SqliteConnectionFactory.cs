@@ -10,7 +10,7 @@ public sealed class SqliteConnectionFactory
     {
         // With no path given, the database lives in the per-user local application data folder.
         databasePath ??= Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "TalnoTix",
             "talnotix.db");
 
