@@ -65,8 +65,8 @@ public partial class MainWindow : Window
         var name = Field("Nom complet *"); var phone = Field("Téléphone"); var birth = Field("Date de naissance (AAAA-MM-JJ)"); var gender = Field("Sexe (optionnel)"); var notes = Field("Notes administratives (optionnel)"); var search = Field("Rechercher par nom ou téléphone");
         var list = new ListBox { MinHeight = 220 };
         var panel = new PatientsPanel { owner = this, search = search, list = list, name = name, phone = phone, birth = birth, gender = gender, notes = notes, selectedNumber = "" };
-        // Picking a row copies its fields into the form; the panel's selectedId then switches the
-        // save button from create to update.
+        // Picking a row copies its fields into the form; selectedId then switches the save button
+        // from create to update.
         list.SelectionChanged += panel.SelectPatient;
         search.TextChanged += panel.SearchPatients;
         var save = ActionButton("Enregistrer le patient", true);
