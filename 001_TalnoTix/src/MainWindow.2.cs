@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         BeginPage("Patients", "Créer, rechercher et modifier les dossiers administratifs de démonstration.");
         var name = Field("Nom complet *"); var phone = Field("Téléphone"); var birth = Field("Date de naissance (AAAA-MM-JJ)"); var gender = Field("Sexe (optionnel)"); var notes = Field("Notes administratives (optionnel)"); var search = Field("Rechercher par nom ou téléphone");
         var list = new ListBox { MinHeight = 220 };
-        var panel = new PatientsPanel { owner = this, search = search, list = list, name = name, phone = phone, birth = birth, gender = gender, notes = notes, selectedNumber = "" };
+        var panel = new PatientsPanel { owner = this, search = search, list = list, name = name, phone = phone, birth = birth, gender = gender, notes = notes };
         // Picking a row copies its fields into the form; selectedId then switches the save button
         // from create to update.
         list.SelectionChanged += panel.SelectPatient;
