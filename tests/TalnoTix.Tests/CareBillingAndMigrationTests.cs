@@ -90,4 +90,33 @@ public sealed class CareBillingAndMigrationTests : IDisposable
         }
         Assert.Equal((2L, 1L, 2L), (await ScalarAsync("SELECT COUNT(*) FROM domain_patients"), await ScalarAsync("SELECT COUNT(*) FROM domain_consultations"), await ScalarAsync("SELECT COUNT(*) FROM patients")));
     }
+
+    [Fact]
+    public async Task Domain_only_rows_keep_their_name_parts_and_notes_through_the_legacy_sync()
+    {
+        await _db.Factory.InitializeAsync();
+        var patientId = Guid.NewGuid();
+        await using (var connection = _db.Factory.CreateConnection())
+        {
+            await connection.OpenAsync();
+            await using var command = connection.CreateCommand();
+            command.CommandText = $"""
+                DROP TABLE consultations;
+                INSERT INTO domain_patients(id, patient_number, first_name, last_name, created_at_utc)
+                VALUES ('{patientId}', 'PAT-9', 'Anne Marie', 'Dupont', '2024-01-01T00:00:00.0000000Z');
+                INSERT INTO domain_consultations(id, patient_id, practitioner_id, consultation_date_utc, clinical_notes, diagnosis)
+                VALUES ('{Guid.NewGuid()}', '{patientId}', '{Guid.NewGuid()}', '2024-03-05T09:30:00.0000000Z', 'Fièvre', 'Grippe');
+                """;
+            await command.ExecuteNonQueryAsync();
+            // Without a legacy consultations table the patient is still exported.
+            await LegacyDomainDataMigration.ImportAsync(connection);
+        }
+        Assert.Equal(1L, await ScalarAsync("SELECT COUNT(*) FROM patients"));
+
+        await _db.Factory.InitializeAsync();
+        var patient = (await new SqlitePatientRepository(_db.Factory).GetByIdAsync(patientId))!;
+        Assert.Equal(("Anne Marie", "Dupont"), (patient.FirstName, patient.LastName));
+        var consultation = Assert.Single(await new SqliteConsultationRepository(_db.Factory).GetForPatientAsync(patientId));
+        Assert.Equal(("Fièvre", "Grippe"), (consultation.ClinicalNotes, consultation.Diagnosis));
+    }
 }

@@ -26,7 +26,8 @@ public static class LegacyDomainDataMigration
         // below then update them rather than copy them back as duplicates. Patients must go before
         // consultations, because the consultation export joins through legacy_patient_id.
         imported += await ExportDomainOnlyPatientsAsync(connection, transaction!, cancellationToken);
-        imported += await ExportDomainOnlyConsultationsAsync(connection, transaction!, cancellationToken);
+        if (await TableExistsAsync(connection, transaction!, "consultations", cancellationToken))
+            imported += await ExportDomainOnlyConsultationsAsync(connection, transaction!, cancellationToken);
 
         var legacyPatients = new List<LegacyPatient>();
         // All rows are read into memory first, so the reader is disposed before any write runs on
@@ -63,10 +64,14 @@ public static class LegacyDomainDataMigration
             var number = string.IsNullOrWhiteSpace(legacy.PatientNumber) ? $"LEGACY-{legacy.Id}" : legacy.PatientNumber.Trim();
             await using var command = connection.CreateCommand();
             command.Transaction = transaction;
+            // A domain name that joins to the same text keeps its parts, so a first name of two
+            // words is not cut again at its first space.
             command.CommandText = """
                 UPDATE domain_patients SET
                     patient_number=$number,
-                    first_name=$first, last_name=$last, date_of_birth=$birth, sex=$sex,
+                    first_name=CASE WHEN trim(first_name||' '||last_name)=$first||' '||$last THEN first_name ELSE $first END,
+                    last_name=CASE WHEN trim(first_name||' '||last_name)=$first||' '||$last THEN last_name ELSE $last END,
+                    date_of_birth=$birth, sex=$sex,
                     phone_number=$phone, created_at_utc=$created
                 WHERE legacy_patient_id=$legacyId;
                 """;
@@ -121,10 +126,14 @@ public static class LegacyDomainDataMigration
                     : await ResolvePractitionerGuidAsync(connection, transaction!, legacy.Clinician, cancellationToken);
                 await using var command = connection.CreateCommand();
                 command.Transaction = transaction;
+                // The "Diagnostic : " line that the export adds to the summary is left out of the
+                // notes, as the diagnosis keeps its own column.
                 command.CommandText = """
                     UPDATE domain_consultations SET patient_id=(
                         SELECT id FROM domain_patients WHERE legacy_patient_id=$patientId
-                    ), practitioner_id=$practitioner, consultation_date_utc=$date, clinical_notes=$notes
+                    ), practitioner_id=$practitioner, consultation_date_utc=$date,
+                    clinical_notes=CASE WHEN trim(COALESCE(diagnosis,''))<>'' AND substr($notes,-length('Diagnostic : '||trim(diagnosis)))='Diagnostic : '||trim(diagnosis)
+                        THEN rtrim(substr($notes,1,length($notes)-length('Diagnostic : '||trim(diagnosis))),char(13,10)) ELSE $notes END
                     WHERE legacy_consultation_id=$legacyId;
                     """;
                 command.Parameters.AddWithValue("$practitioner", practitionerId.ToString("D"));
