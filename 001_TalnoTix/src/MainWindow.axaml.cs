@@ -43,11 +43,11 @@ public partial class MainWindow : Window
         operation.SelectionChanged += (_, _) =>
         {
             // An exit needs only a batch and a quantity, so the receiving-only fields are hidden.
-            // Quantities are cleared so a value typed for one operation is not reused for the
-            // other.
-            var sortie = operation.SelectedItem?.ToString() == "Sortie de stock"; batchNumber.IsVisible = expiry.IsVisible = supplier.IsVisible = unitCost.IsVisible = !sortie; batches.IsVisible = sortie; quantity.PlaceholderText = sortie ? "Quantité à sortir pour le mouvement" : "Stock initial (entier positif ou nul)";
+            // The movement quantity is cleared so a value typed for one operation is not reused
+            // for the other.
+            var sortie = operation.SelectedItem?.ToString() == "Sortie de stock"; batchNumber.IsVisible = expiry.IsVisible = supplier.IsVisible = unitCost.IsVisible = !sortie; batches.IsVisible = sortie; movementQuantity.PlaceholderText = UiText.T(sortie ? "Quantité à sortir pour le mouvement" : "Quantité du mouvement");
             // Resetting the batch selection forces a fresh choice after switching operation.
-            quantity.Text = ""; movementQuantity.Text = ""; batches.SelectedIndex = -1;
+            movementQuantity.Text = ""; batches.SelectedIndex = -1;
         };
         var addButton = ActionButton("Ajouter le médicament");
         addButton.Click += async (_, _) => await SafeRunAsync(form.AddMedicineAsync);

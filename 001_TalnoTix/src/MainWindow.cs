@@ -266,7 +266,7 @@ public partial class MainWindow : Window
                 // A language change rebuilds the sidebar and header so their translated labels
                 // refresh. It then always lands on the dashboard, whichever page was open before.
                 BuildShell();
-                await ShowDashboardAsync();
+                await SafeRunAsync(ShowDashboardAsync);
             }
         };
         body.Children.Add(new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Children = { new TextBlock { Text = UiText.T("Langue") }, language } });

@@ -47,6 +47,12 @@ public sealed class ScreenTests
 
         ui.Combo("English").SelectedIndex = 0;
         Assert.True(await ui.Until(() => ui.Title == "Tableau de bord" && ui.Buttons.Contains("Facturation")));
+
+        // A dashboard that fails to load after a switch shows its error instead of ending the program.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        File.WriteAllText(Path.Combine(ui.Home, "data", "TalnoTix", "talnotix.db"), "pas une base de données");
+        ui.Combo("English").SelectedIndex = 1;
+        Assert.True(await ui.Until(() => ui.Status.StartsWith("Erreur : ") && ui.Buttons.Contains("Billing")));
     }
 
     [AvaloniaFact]
@@ -214,10 +220,10 @@ public sealed class ScreenTests
 
         ui.Combo("Sortie de stock").SelectedIndex = 1;
         ui.Choose("Choisir un lot pour la sortie", "LOT-1");
-        ui.Type("Quantité du mouvement", "101");
+        ui.Type("Quantité à sortir pour le mouvement", "101");
         await ui.ClickAsync("Enregistrer le mouvement");
         Assert.True(await ui.Until(() => ui.Status == "Erreur : La sortie dépasse la quantité disponible dans ce lot."));
-        ui.Type("Quantité du mouvement", "30");
+        ui.Type("Quantité à sortir pour le mouvement", "30");
         await ui.ClickAsync("Enregistrer le mouvement");
         Assert.True(await ui.Until(() => ui.Status == "Sortie de stock enregistrée."));
 
