@@ -7,8 +7,8 @@ using Microsoft.Data.Sqlite;
 namespace TalnoTix.src.Infrastructure.Repositories;
 public sealed class SqliteHospitalCareRepository:IHospitalCareRepository
 {
-private SqliteConnectionFactory _f;
-public SqliteHospitalCareRepository(SqliteConnectionFactory factory){_f=factory;}
+private readonly SqliteConnectionFactory _factory;
+public SqliteHospitalCareRepository(SqliteConnectionFactory factory){_factory=factory;}
 public async Task<Guid> AdmitAsync(Guid patientId,Guid bedId,DateTime admittedAtUtc,string service,string reason,CancellationToken cancellationToken=default){
 if(patientId==Guid.Empty||bedId==Guid.Empty)throw new ArgumentException("Le patient et le lit sont obligatoires.");
 // A five-minute allowance into the future tolerates clock skew between caller and server;
@@ -101,18 +101,18 @@ cmd.Parameters.AddWithValue("$patient",patientId.HasValue?patientId.Value.ToStri
 while(await r.ReadAsync(cancellationToken))rows.Add(new LaboratoryOrder(Guid.Parse(r.GetString(0)),Guid.Parse(r.GetString(1)),r.IsDBNull(2)?null:Guid.Parse(r.GetString(2)),r.GetString(3),r.GetString(4),DateTime.Parse(r.GetString(5),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind),r.GetString(6),r.IsDBNull(7)?null:r.GetString(7),r.IsDBNull(8)?null:DateTime.Parse(r.GetString(8),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind)));return rows;
 }finally{await c.DisposeAsync();}
 }
-private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken){await _f.InitializeAsync(cancellationToken);SqliteConnection c=_f.CreateConnection();try{await c.OpenAsync(cancellationToken);await using var ix=c.CreateCommand();ix.CommandText="CREATE TABLE IF NOT EXISTS hospital_beds(\r\n  id TEXT PRIMARY KEY, ward TEXT NOT NULL, room_number TEXT NOT NULL, bed_number TEXT NOT NULL,\r\n  is_active INTEGER NOT NULL DEFAULT 1 CHECK(is_active IN (0,1)),\r\n  UNIQUE(ward,room_number,bed_number));\r\nCREATE TABLE IF NOT EXISTS hospital_admissions(\r\n  id TEXT PRIMARY KEY, patient_id TEXT NOT NULL REFERENCES domain_patients(id),\r\n  bed_id TEXT NOT NULL REFERENCES hospital_beds(id), admitted_at_utc TEXT NOT NULL,\r\n  service TEXT NOT NULL, reason TEXT NOT NULL DEFAULT '', discharged_at_utc TEXT NULL);\r\nCREATE INDEX IF NOT EXISTS ix_admissions_patient ON hospital_admissions(patient_id,admitted_at_utc);\r\nCREATE INDEX IF NOT EXISTS ix_admissions_bed_active ON hospital_admissions(bed_id,discharged_at_utc);\r\nCREATE TABLE IF NOT EXISTS laboratory_orders(\r\n  id TEXT PRIMARY KEY, patient_id TEXT NOT NULL REFERENCES domain_patients(id),\r\n  consultation_id TEXT NULL, test_name TEXT NOT NULL, requested_by TEXT NOT NULL,\r\n  requested_at_utc TEXT NOT NULL, status TEXT NOT NULL CHECK(status IN ('Demandée','Résultat disponible')),\r\n  result TEXT NULL, resulted_at_utc TEXT NULL);\r\nCREATE INDEX IF NOT EXISTS ix_lab_patient_date ON laboratory_orders(patient_id,requested_at_utc);";
+private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken){await _factory.InitializeAsync(cancellationToken);SqliteConnection c=_factory.CreateConnection();try{await c.OpenAsync(cancellationToken);await using var schema=c.CreateCommand();schema.CommandText="CREATE TABLE IF NOT EXISTS hospital_beds(\r\n  id TEXT PRIMARY KEY, ward TEXT NOT NULL, room_number TEXT NOT NULL, bed_number TEXT NOT NULL,\r\n  is_active INTEGER NOT NULL DEFAULT 1 CHECK(is_active IN (0,1)),\r\n  UNIQUE(ward,room_number,bed_number));\r\nCREATE TABLE IF NOT EXISTS hospital_admissions(\r\n  id TEXT PRIMARY KEY, patient_id TEXT NOT NULL REFERENCES domain_patients(id),\r\n  bed_id TEXT NOT NULL REFERENCES hospital_beds(id), admitted_at_utc TEXT NOT NULL,\r\n  service TEXT NOT NULL, reason TEXT NOT NULL DEFAULT '', discharged_at_utc TEXT NULL);\r\nCREATE INDEX IF NOT EXISTS ix_admissions_patient ON hospital_admissions(patient_id,admitted_at_utc);\r\nCREATE INDEX IF NOT EXISTS ix_admissions_bed_active ON hospital_admissions(bed_id,discharged_at_utc);\r\nCREATE TABLE IF NOT EXISTS laboratory_orders(\r\n  id TEXT PRIMARY KEY, patient_id TEXT NOT NULL REFERENCES domain_patients(id),\r\n  consultation_id TEXT NULL, test_name TEXT NOT NULL, requested_by TEXT NOT NULL,\r\n  requested_at_utc TEXT NOT NULL, status TEXT NOT NULL CHECK(status IN ('Demandée','Résultat disponible')),\r\n  result TEXT NULL, resulted_at_utc TEXT NULL);\r\nCREATE INDEX IF NOT EXISTS ix_lab_patient_date ON laboratory_orders(patient_id,requested_at_utc);";
 // Every connection first runs the idempotent CREATE TABLE/INDEX IF NOT EXISTS script, so tables
 // exist before any query. Changing a column here does not alter an existing table; only new
 // databases pick it up. Errors from the factory initialization or the script propagate; a
 // connection already created is disposed first, as the callers' finally blocks are not yet in scope.
-await ix.ExecuteNonQueryAsync(cancellationToken);}catch{await c.DisposeAsync();throw;}return c;}
+await schema.ExecuteNonQueryAsync(cancellationToken);}catch{await c.DisposeAsync();throw;}return c;}
 /// <summary>
 /// Input is trimmed before the length check, so " a " counts as 1 character; null and
 /// whitespace-only are rejected as empty. For example, max 120 accepts 1 to 120 trimmed characters.
 /// </summary>
-private static string Required(string? v,int max,string n){v=v?.Trim()??"";if(v.Length==0||v.Length>max)throw new ArgumentException($"Champ obligatoire, limité à {max} caractères.",n);return v;}
+private static string Required(string? value,int max,string paramName){value=value?.Trim()??"";if(value.Length==0||value.Length>max)throw new ArgumentException($"Champ obligatoire, limité à {max} caractères.",paramName);return value;}
 /// <summary>
 /// Null becomes an empty string, matching the reason column's NOT NULL DEFAULT ''.
 /// </summary>
-private static string Optional(string? v,int max,string n){v=v?.Trim()??"";if(v.Length>max)throw new ArgumentException($"Champ limité à {max} caractères.",n);return v;}}
+private static string Optional(string? value,int max,string paramName){value=value?.Trim()??"";if(value.Length>max)throw new ArgumentException($"Champ limité à {max} caractères.",paramName);return value;}}

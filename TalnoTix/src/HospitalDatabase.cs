@@ -68,28 +68,28 @@ CREATE TABLE IF NOT EXISTS audit_log(id INTEGER PRIMARY KEY AUTOINCREMENT, actio
         // rely on them.
         await EnsureColumnAsync(connection, "audit_log", "actor", "TEXT NOT NULL DEFAULT 'unknown'");
         await EnsureColumnAsync(connection, "audit_log", "details", "TEXT NOT NULL DEFAULT ''");
-        var auditProtection = connection.CreateCommand();
+        var migration = connection.CreateCommand();
         try
         {
         // After this, the database itself rejects any UPDATE or DELETE on audit_log, not just this
         // class. Correcting an audit row means adding a new row.
-        auditProtection.CommandText = """
+        migration.CommandText = """
 CREATE TRIGGER IF NOT EXISTS trg_audit_log_no_update
 BEFORE UPDATE ON audit_log BEGIN SELECT RAISE(ABORT, 'audit log is append-only'); END;
 CREATE TRIGGER IF NOT EXISTS trg_audit_log_no_delete
 BEFORE DELETE ON audit_log BEGIN SELECT RAISE(ABORT, 'audit log is append-only'); END;
 """;
-        await auditProtection.ExecuteNonQueryAsync();
+        await migration.ExecuteNonQueryAsync();
         }
-        finally{if(auditProtection!=null)await auditProtection.DisposeAsync();}
-        auditProtection = connection.CreateCommand();
+        finally{await migration.DisposeAsync();}
+        migration = connection.CreateCommand();
         // Gives stock that predates lot tracking one lot per medicine, named "LEGACY-" plus its
         // id, with no expiry. It only fires for medicines that have no lot yet, so running it
         // again on each start adds nothing.
         try
         {
         // Preserve current stock as an auditable legacy lot without inventing supplier traceability.
-        auditProtection.CommandText = """
+        migration.CommandText = """
 INSERT OR IGNORE INTO medicine_batches(medicine_id, batch_number, supplier, quantity, expiry_date, unit_cost)
 SELECT m.id, 'LEGACY-' || m.id, 'Stock initial existant', m.quantity, NULL, m.unit_price
 FROM medicines m
@@ -101,26 +101,26 @@ FROM medicine_batches b
 WHERE b.batch_number = 'LEGACY-' || b.medicine_id
   AND NOT EXISTS (SELECT 1 FROM medicine_stock_movements sm WHERE sm.batch_id=b.id);
 """;
-        await auditProtection.ExecuteNonQueryAsync();
+        await migration.ExecuteNonQueryAsync();
         }
-        finally{if(auditProtection!=null)await auditProtection.DisposeAsync();}
+        finally{await migration.DisposeAsync();}
         // The patient_id columns are added before the backfill UPDATE below, which reads and
         // writes them.
         await EnsureColumnAsync(connection, "appointments", "patient_id", "INTEGER NULL REFERENCES patients(id)");
         await EnsureColumnAsync(connection, "consultations", "patient_id", "INTEGER NULL REFERENCES patients(id)");
-        auditProtection = connection.CreateCommand();
+        migration = connection.CreateCommand();
         try
         {
         // Links old rows to a patient by a case-insensitive name match. When two patients share a
         // name, LIMIT 1 takes whichever SQLite returns first. Rows with no match keep a NULL
         // patient_id.
-        auditProtection.CommandText = """
+        migration.CommandText = """
 UPDATE appointments SET patient_id = (SELECT p.id FROM patients p WHERE p.name = appointments.patient_name COLLATE NOCASE LIMIT 1) WHERE patient_id IS NULL;
 UPDATE consultations SET patient_id = (SELECT p.id FROM patients p WHERE p.name = consultations.patient_name COLLATE NOCASE LIMIT 1) WHERE patient_id IS NULL;
 """;
-        await auditProtection.ExecuteNonQueryAsync();
+        await migration.ExecuteNonQueryAsync();
         }
-        finally{if(auditProtection!=null)await auditProtection.DisposeAsync();}
+        finally{await migration.DisposeAsync();}
         // The flag is set only after every step succeeds. A failure partway through leaves it
         // false, so the next call runs all the idempotent steps again.
         _initialized = true;
@@ -336,15 +336,15 @@ ORDER BY CASE WHEN expiry_date IS NULL THEN 1 ELSE 0 END, expiry_date, batch_num
         {
             if (selectedBatchId is null) throw new ArgumentException("Sélectionnez un lot pour la sortie.");
             batchId = selectedBatchId.Value;
-            var idCommand = connection.CreateCommand();
-            idCommand.Transaction = transaction;
+            var lookup = connection.CreateCommand();
+            lookup.Transaction = transaction;
             // Also filtering by medicine_id stops a lot of another medicine from being debited
             // against this one.
-            idCommand.CommandText = "SELECT quantity,expiry_date FROM medicine_batches WHERE id=$batch AND medicine_id=$medicine;";
-            idCommand.Parameters.AddWithValue("$batch", batchId); idCommand.Parameters.AddWithValue("$medicine", medicineId);
+            lookup.CommandText = "SELECT quantity,expiry_date FROM medicine_batches WHERE id=$batch AND medicine_id=$medicine;";
+            lookup.Parameters.AddWithValue("$batch", batchId); lookup.Parameters.AddWithValue("$medicine", medicineId);
             int available;
             string? expiry;
-            await using (var reader = await idCommand.ExecuteReaderAsync())
+            await using (var reader = await lookup.ExecuteReaderAsync())
             {
                 if (!await reader.ReadAsync()) throw new KeyNotFoundException("Lot introuvable pour ce médicament.");
                 available = reader.GetInt32(0); expiry = reader.IsDBNull(1) ? null : reader.GetString(1);
@@ -356,10 +356,10 @@ ORDER BY CASE WHEN expiry_date IS NULL THEN 1 ELSE 0 END, expiry_date, batch_num
                 // would also reject it at the database.
                 if (quantity > available) throw new InvalidOperationException("La sortie dépasse la quantité disponible dans ce lot.");
             }
-            var find = connection.CreateCommand(); find.Transaction = transaction;
-            find.CommandText = "UPDATE medicine_batches SET quantity=quantity-$quantity WHERE id=$batch;";
-            find.Parameters.AddWithValue("$quantity", quantity); find.Parameters.AddWithValue("$batch", batchId);
-            await find.ExecuteNonQueryAsync();
+            var debit = connection.CreateCommand(); debit.Transaction = transaction;
+            debit.CommandText = "UPDATE medicine_batches SET quantity=quantity-$quantity WHERE id=$batch;";
+            debit.Parameters.AddWithValue("$quantity", quantity); debit.Parameters.AddWithValue("$batch", batchId);
+            await debit.ExecuteNonQueryAsync();
         }
 
         var update = connection.CreateCommand(); update.Transaction = transaction;
@@ -451,8 +451,7 @@ FROM payments p WHERE p.invoice_id=$id;
         invoice = connection.CreateCommand();
         invoice.Transaction = transaction;
         invoice.CommandText = "SELECT last_insert_rowid();";
-        paidValue = await invoice.ExecuteScalarAsync();
-        long paymentId = Convert.ToInt64(paidValue);
+        long paymentId = Convert.ToInt64(await invoice.ExecuteScalarAsync());
         // The status comes from the net paid amount including this payment. Since the balance
         // check above stops any overpayment, reaching the total means exactly paid.
         string status = alreadyPaid + amount >= total ? "Payée" : "Partiellement payée";
