@@ -1,4 +1,3 @@
-using TalnoTix.src.Application.Services;
 using TalnoTix.src.Domain.Entities;
 using TalnoTix.src.Domain.Interfaces;
 using TalnoTix.src.Infrastructure.Persistence;

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             // The audit entry is written only after the medicine row exists, and a null current
             // user is passed through unchanged.
             await window._database.WriteAuditAsync("MEDICINE_CREATED", "medicine", window._currentUser?.Username, null);
-            name.Text = quantity.Text = threshold.Text = unit.Text = price.Text = UiText.T("");
+            name.Text = quantity.Text = threshold.Text = unit.Text = price.Text = "";
             // The new id is passed so the refreshed list can show the medicine just created.
             await RefreshMedicinesAsync(medicineId);
             // A positive initial quantity gets a different message, saying that stock was kept in
@@ -113,8 +113,8 @@ public partial class MainWindow : Window
             }
 
             await window._database.RecordStockMovementAsync(medicine.Id, entry, movedQuantity, batch, expiryDate, supplierName, cost, batchId, note.Text?.Trim() ?? "", window._currentUser?.Username);
-            movementQuantity.Text = note.Text = UiText.T("");
-            batchNumber.Text = expiry.Text = supplier.Text = unitCost.Text = UiText.T("");
+            movementQuantity.Text = note.Text = "";
+            batchNumber.Text = expiry.Text = supplier.Text = unitCost.Text = "";
             // The form is cleared only after the movement is saved, so a failing call leaves the
             // user's input in place.
             await RefreshMedicinesAsync(medicine.Id);

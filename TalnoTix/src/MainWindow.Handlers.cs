@@ -5,19 +5,18 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using TalnoTix.src.Domain.Entities;
-using TalnoTix;
 
 namespace TalnoTix;
 
 public partial class MainWindow : Window
 {
-    private async System.Threading.Tasks.Task LoadConsultationChoicesAsync()
+    private async Task LoadConsultationChoicesAsync()
     {
         var patients = await _patientRepository.SearchAsync("");
         this.patients.ItemsSource = patients.Select(p => new DomainPatientRow(p)).ToList();
     }
 
-    private async System.Threading.Tasks.Task LoadConsultationsAsync()
+    private async Task LoadConsultationsAsync()
     {
         var patients = await _patientRepository.SearchAsync("");
         // ToDictionary throws if the search returns two patients with the same Id.
@@ -60,7 +59,7 @@ public partial class MainWindow : Window
         // The audit row is written only after the insert returns; if the insert throws, no audit
         // entry is recorded.
         await _database.WriteAuditAsync("CONSULTATION_CREATED", "consultation", _currentUser.Username);
-        patients.SelectedItem = null; date.Text = clinician.Text = summary.Text = UiText.T("");
+        patients.SelectedItem = null; date.Text = clinician.Text = summary.Text = "";
         await LoadConsultationsAsync(); SetStatus("Consultation enregistrée.", false);
     }
 }
@@ -101,7 +100,7 @@ public partial class MainWindow
 }
 public partial class MainWindow
 {
-    private async System.Threading.Tasks.Task LoadStockAsync(long? keepSelected = null)
+    private async Task LoadStockAsync(long? keepSelected = null)
     {
         var choices = await _database.GetMedicineChoicesAsync();
         medicines.ItemsSource = choices;
@@ -115,7 +114,7 @@ public partial class MainWindow
         await LoadSelectedMedicineBatchesAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadMedicinesAsync()
+    private async Task LoadMedicinesAsync()
     {
         // Expiry dates are compared as "yyyy-MM-dd" text against today's local date, which orders
         // correctly only while every stored date uses that format.
@@ -130,7 +129,7 @@ public partial class MainWindow
         movementList.ItemsSource = await _database.GetStockMovementRowsAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadSelectedMedicineBatchesAsync()
+    private async Task LoadSelectedMedicineBatchesAsync()
     {
         if (medicines.SelectedItem is not MedicineChoice medicine)
         {

@@ -23,8 +23,8 @@ public partial class MainWindow
             // The username is trimmed but the password is passed as typed, so surrounding spaces
             // stay part of it.
             await owner._authentication.CreateUserAsync(username.Text.Trim(), password.Text, roleName, createdBy: owner._currentUser?.Username);
-            username.Text = UiText.T("");
-            password.Text = UiText.T("");
+            username.Text = "";
+            password.Text = "";
             await LoadUsers();
             owner.SetStatus("Compte utilisateur créé.", false);
         }

@@ -2,6 +2,7 @@ using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using TalnoTix.src.Domain.Entities;
+using TalnoTix.src.Domain.Validation;
 
 namespace TalnoTix;
 
@@ -51,14 +52,14 @@ public partial class MainWindow
 
         internal async Task SavePatient()
         {
-            if (string.IsNullOrWhiteSpace(name.Text) || name.Text.Trim().Length > 150)
+            if (string.IsNullOrWhiteSpace(name.Text) || name.Text.Trim().Length > PatientValidator.MaxFullNameLength)
             {
                 owner.SetStatus("Le nom est obligatoire et ne doit pas dépasser 150 caractères.", true);
                 return;
             }
 
             // An empty phone is allowed; only a non-empty value is length-checked after trimming.
-            if (!string.IsNullOrWhiteSpace(phone.Text) && phone.Text.Trim().Length > 30)
+            if (!string.IsNullOrWhiteSpace(phone.Text) && phone.Text.Trim().Length > PatientValidator.MaxPhoneLength)
             {
                 owner.SetStatus("Le numéro de téléphone ne doit pas dépasser 30 caractères.", true);
                 return;
@@ -106,18 +107,17 @@ public partial class MainWindow
             await owner._database.WriteAuditAsync(isUpdate ? "PATIENT_UPDATED" : "PATIENT_CREATED", "patient", owner._currentUser?.Username);
 
             selectedId = null; selectedNumber = "";
-            name.Text = phone.Text = birth.Text = gender.Text = notes.Text = UiText.T("");
+            name.Text = phone.Text = birth.Text = gender.Text = notes.Text = "";
             list.SelectedItem = null;
             await LoadPatients();
             owner.SetStatus("Patient enregistré dans la base locale.", false);
         }
 
-        internal async void NewPatient(object? sender, RoutedEventArgs e)
+        internal void NewPatient(object? sender, RoutedEventArgs e)
         {
             selectedId = null; selectedNumber = "";
-            name.Text = phone.Text = birth.Text = gender.Text = notes.Text = UiText.T("");
+            name.Text = phone.Text = birth.Text = gender.Text = notes.Text = "";
             list.SelectedItem = null;
-            await Task.CompletedTask;
         }
     }
 
@@ -189,7 +189,7 @@ public partial class MainWindow
                 return false;
             }
 
-            if ((reason.Text?.Trim().Length ?? 0) > 250)
+            if ((reason.Text?.Trim().Length ?? 0) > AppointmentValidator.MaxReasonLength)
             {
                 owner.SetStatus("Le motif ne doit pas dépasser 250 caractères.", true);
                 return false;
@@ -208,8 +208,7 @@ public partial class MainWindow
 
             // The conflict check runs before insertion so the same patient is not booked twice at
             // this exact time; it is a separate query, not part of the insert.
-            var conflict = await owner._appointmentRepository.HasConflictAsync(selectedPatient!.Patient.Id, scheduled);
-            if (conflict)
+            if (await owner._appointmentRepository.HasConflictAsync(selectedPatient!.Patient.Id, scheduled))
             {
                 owner.SetStatus("Ce patient possède déjà un rendez-vous actif à cette date et heure.", true);
                 return;
@@ -229,7 +228,7 @@ public partial class MainWindow
 
             selectedId = null;
             patients.SelectedItem = null;
-            date.Text = reason.Text = UiText.T("");
+            date.Text = reason.Text = "";
             // Resets the status combo to its first entry after booking.
             status.SelectedIndex = 0;
             await LoadAppointments();
@@ -240,7 +239,7 @@ public partial class MainWindow
         {
             selectedId = null;
             patients.SelectedItem = null;
-            date.Text = reason.Text = UiText.T("");
+            date.Text = reason.Text = "";
             doctor.Text = chiefComplaint.Text = triage.Text = vitals.Text = "";
             status.SelectedIndex = 0;
             list.SelectedItem = null;

@@ -7,8 +7,6 @@ using Avalonia.Media;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using TalnoTix.src.Domain.Entities;
-using DomainPatientRow = TalnoTix.src.Domain.Entities.Patient;
-using DomainAppointmentRow = TalnoTix.src.Domain.Entities.Appointment;
 using Microsoft.Data.Sqlite;
 using System;
 using System.ComponentModel;
